@@ -161,7 +161,14 @@ namespace FastbootGUI
 			Assert.IsTrue (password.Visible);
 			Get<Entry> (password, "entryPassword").Text = "secret";
 			Click (password, "btnOK");
+			Pump (() => !Get<Button> (win, "btnExecAll").Sensitive);
+			bool stuck = false;
+			uint quit = GLib.Timeout.Add (5000, () => { stuck = true; Application.Quit (); return false; });
+			Assert.IsTrue (win.ProcessEvent (Gdk.EventHelper.New (Gdk.EventType.Delete)));
+			GLib.Source.Remove (quit);
+			Assert.IsFalse (stuck, "closing while running must not start a main loop");
 			Pump (() => Rows (win).Length == 0 && Get<Button> (win, "btnExecAll").Sensitive);
+			Assert.IsTrue (win.Visible);
 			
 			string[] log = LogText (win).Split ('\n');
 			Assert.AreEqual (new string[] { "Bootmode:  main", "Bootmode has been set to diags", "Flashing diags" }, new string[] { log [0], log [1], log [2] });
@@ -175,15 +182,25 @@ namespace FastbootGUI
 		}
 		
 		[Test]
-		public void ExecuteWithNoKindleKeepsTheTask ()
+		public void ExecuteWithNoKindleOrNoToolKeepsTheTask ()
 		{
 			MainWindow win = new MainWindow ();
 			File.Delete ("lib/kindle");
+			/* run.sh gets the password on its input, where sudo reads it, and not among its arguments. */
+			File.WriteAllText ("lib/run.sh", "#!/bin/sh\nread -r pass\necho \"$pass|$*\" > args\nexec lib/fastboot \"$@\"\n");
 			MainWindow.pass = "secret";
 			Click (win, "btnAddReboot");
 			Click (win, "btnExecAll");
 			Pump (() => LogText (win) != "" && Get<Button> (win, "btnExecAll").Sensitive);
 			StringAssert.StartsWith ("No Kindle in fastboot has been found.", LogText (win));
+			Assert.AreEqual (new string[] { "reboot|" }, Rows (win));
+			Assert.AreEqual ("secret|reboot\n", File.ReadAllText ("args"));
+			
+			File.Delete ("lib/run.sh");
+			string log = LogText (win);
+			Click (win, "btnExecAll");
+			Pump (() => LogText (win) != log && Get<Button> (win, "btnExecAll").Sensitive);
+			StringAssert.StartsWith ("Fastboot couldn't be started: ", LogText (win).Substring (log.Length));
 			Assert.AreEqual (new string[] { "reboot|" }, Rows (win));
 		}
 		
@@ -203,6 +220,16 @@ namespace FastbootGUI
 			Assert.AreEqual ("", MainWindow.pass);
 			Assert.AreEqual ("", LogText (win));
 			Assert.AreEqual (new string[] { "reboot|" }, Rows (win));
+			
+			/* The task is deleted while the password is asked: the run ends at once and gives the window back. */
+			Click (win, "btnExecAll");
+			Get<TreeView> (win, "Tasks").Selection.SelectPath (new TreePath ("0"));
+			Click (win, "btnDeleteItem");
+			Get<Entry> (password, "entryPassword").Text = "secret";
+			Click (password, "btnOK");
+			Pump (() => !Get<ProgressBar> (win, "progressbar").Sensitive);
+			Assert.IsTrue (Get<Button> (win, "btnExecAll").Sensitive);
+			Assert.IsTrue (Get<MenuBar> (win, "menubar1").Sensitive);
 		}
 		
 		[Test]

@@ -99,7 +99,6 @@ namespace FastbootGUI
 		public static string pass = "";
 		protected void NoCloseEvent (object sender, DeleteEventArgs a){
 			a.RetVal = true;
-			Gtk.Application.Run ();
 		}
 		
 		
@@ -213,31 +212,38 @@ namespace FastbootGUI
 		}
 		
 		public void StartProcess (){
-			string opt;
-			TreeIter iter;
-			string task;
+			string opt = "";
+			TreeIter iter = TreeIter.Zero;
+			string task = "";
 			Thread pulser = new Thread( new ThreadStart(StartPulser));
 			pulser.Start();
-			Gtk.TextIter mIter = Log.Buffer.EndIter;
-			btnExecAll.Sensitive = false;
-			btnDeleteItem.Sensitive = false;
-			btnAddSetVar.Sensitive = false;
-			btnAddGetVar.Sensitive = false;
-			btnAddReboot.Sensitive = false;
-			btnAddFlash.Sensitive = false;
-			menubar1.Sensitive = false;
-			this.DeleteEvent += new DeleteEventHandler (NoCloseEvent);
-			this.DeleteEvent -= new DeleteEventHandler (OnDeleteEvent);
-			
 			object dispLock = new object();
 			ManualResetEvent reset = new ManualResetEvent (false);
+			Gtk.TextIter mIter = Gtk.TextIter.Zero;
+			Gtk.Application.Invoke( delegate {
+				lock (dispLock){
+					mIter = Log.Buffer.EndIter;
+					btnExecAll.Sensitive = false;
+					btnDeleteItem.Sensitive = false;
+					btnAddSetVar.Sensitive = false;
+					btnAddGetVar.Sensitive = false;
+					btnAddReboot.Sensitive = false;
+					btnAddFlash.Sensitive = false;
+					menubar1.Sensitive = false;
+					this.DeleteEvent += new DeleteEventHandler (NoCloseEvent);
+					this.DeleteEvent -= new DeleteEventHandler (OnDeleteEvent);
+					reset.Set();
+				}
+			});
+			reset.WaitOne();
+			reset.Reset();
 			
 			Process proc = new Process();
 			proc.StartInfo.FileName = Directory.GetCurrentDirectory() + "\\lib\\fastboot";
 			proc.StartInfo.FileName = Char.ToUpper (proc.StartInfo.FileName[0]) + proc.StartInfo.FileName.Substring (1);
 			proc.StartInfo.UseShellExecute = false;
 			proc.StartInfo.RedirectStandardError = true;
-			proc.StartInfo.RedirectStandardInput = false;
+			proc.StartInfo.RedirectStandardInput = true;
 			proc.StartInfo.RedirectStandardOutput = false;
 			proc.StartInfo.CreateNoWindow = true;
 			proc.StartInfo.WorkingDirectory = Directory.GetCurrentDirectory();
@@ -247,21 +253,39 @@ namespace FastbootGUI
 			}	
 			int i = 0;
 			
-			((Gtk.ListStore)Tasks.Model).GetIterFromString (out iter, i.ToString());			
-			try {
-				task = ((Gtk.ListStore)Tasks.Model).GetValue (iter, 0).ToString();
-			opt = ((Gtk.ListStore)Tasks.Model).GetValue (iter, 1).ToString ();
-			} catch {
-				return;
-			}
+			Gtk.Application.Invoke( delegate {
+				lock (dispLock){
+					((Gtk.ListStore)Tasks.Model).GetIterFromString (out iter, i.ToString());			
+					try {
+						task = ((Gtk.ListStore)Tasks.Model).GetValue (iter, 0).ToString();
+					opt = ((Gtk.ListStore)Tasks.Model).GetValue (iter, 1).ToString ();
+					} catch {
+						task = "";
+						opt = "";
+					}
+					reset.Set();
+				}
+			});
+			reset.WaitOne();
+			reset.Reset();
 			while (String.Compare (task, "") != 0) {
-				proc.StartInfo.Arguments = pass + " ";
+				proc.StartInfo.Arguments = "";
 				proc.StartInfo.Arguments += task + " " + opt;
 				bool status = false;
 				try {
 					status = proc.Start();
+					if (String.Compare (pass, "") != 0) proc.StandardInput.WriteLine (pass);
+					proc.StandardInput.Close ();
 				} catch (Exception e) {
-					e.ToString();
+					Gtk.Application.Invoke( delegate {
+						lock (dispLock){
+							Log.Buffer.Insert (ref mIter, "Fastboot couldn't be started: " + e.Message + Environment.NewLine);
+							reset.Set();
+						}
+					});
+					reset.WaitOne();
+					reset.Reset();
+					break;
 				}
 				if (status) {			
 					proc.WaitForExit();
@@ -392,8 +416,15 @@ namespace FastbootGUI
 					break;
 					}
 				}
-				((Gtk.ListStore)Tasks.Model).GetIterFromString (out iter, i.ToString());
-				proc.StartInfo.Arguments = pass + " ";
+				Gtk.Application.Invoke( delegate {
+					lock (dispLock){
+						((Gtk.ListStore)Tasks.Model).GetIterFromString (out iter, i.ToString());
+						reset.Set();
+					}
+				});
+				reset.WaitOne();
+				reset.Reset();
+				proc.StartInfo.Arguments = "";
 				if (iter.Stamp != 0){
 					while (Gtk.Application.EventsPending ());
 					Gtk.Application.Invoke( delegate {
@@ -425,13 +456,13 @@ namespace FastbootGUI
 						btnAddReboot.Sensitive = true;
 						btnAddFlash.Sensitive = true;
 						menubar1.Sensitive = true;
+						this.DeleteEvent -= new DeleteEventHandler (NoCloseEvent);
+						this.DeleteEvent += new DeleteEventHandler (OnDeleteEvent);
 						reset.Set();
 					}
 				});
 				reset.WaitOne();
 				reset.Reset();
-			this.DeleteEvent -= new DeleteEventHandler (NoCloseEvent);
-			this.DeleteEvent += new DeleteEventHandler (OnDeleteEvent);
 		}
 
 		protected void OnAboutActionActivated (object sender, EventArgs e)
