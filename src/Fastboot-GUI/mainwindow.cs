@@ -70,8 +70,7 @@ namespace FastbootGUI
 			
 			Tasks.AppendColumn("Type of task", new Gtk.CellRendererText(), "text", 0);
 			Tasks.AppendColumn("Options", new Gtk.CellRendererText(), "text", 1);
-			Gtk.ListStore tasksx = new Gtk.ListStore(typeof(string), typeof (string));
-			Tasks.Model = tasksx;
+			Tasks.Model = new Gtk.ListStore(typeof(string), typeof (string));
 			
 			Password = new PasswordDialog (this);
 			ErrorD = new ErrorDialog (this);
@@ -170,7 +169,7 @@ namespace FastbootGUI
 		{
 			TreeIter iter;
 			try {
-				((Gtk.ListStore)Tasks.Model).GetIterFirst (out iter);
+				Tasks.Model.GetIterFirst (out iter);
 				if (iter.Stamp == 0) return;
 			} catch {
 				return;
@@ -255,10 +254,10 @@ namespace FastbootGUI
 			
 			Gtk.Application.Invoke( delegate {
 				lock (dispLock){
-					((Gtk.ListStore)Tasks.Model).GetIterFromString (out iter, i.ToString());			
+					Tasks.Model.GetIterFromString (out iter, i.ToString());			
 					try {
-						task = ((Gtk.ListStore)Tasks.Model).GetValue (iter, 0).ToString();
-					opt = ((Gtk.ListStore)Tasks.Model).GetValue (iter, 1).ToString ();
+						task = Tasks.Model.GetValue (iter, 0).ToString();
+					opt = Tasks.Model.GetValue (iter, 1).ToString ();
 					} catch {
 						task = "";
 						opt = "";
@@ -418,7 +417,7 @@ namespace FastbootGUI
 				}
 				Gtk.Application.Invoke( delegate {
 					lock (dispLock){
-						((Gtk.ListStore)Tasks.Model).GetIterFromString (out iter, i.ToString());
+						Tasks.Model.GetIterFromString (out iter, i.ToString());
 						reset.Set();
 					}
 				});
@@ -430,8 +429,8 @@ namespace FastbootGUI
 					Gtk.Application.Invoke( delegate {
 						lock (dispLock){
 							try {
-								task = ((Gtk.ListStore)Tasks.Model).GetValue (iter, 0).ToString();
-								opt = ((Gtk.ListStore)Tasks.Model).GetValue (iter, 1).ToString ();
+								task = Tasks.Model.GetValue (iter, 0).ToString();
+								opt = Tasks.Model.GetValue (iter, 1).ToString ();
 								reset.Set();
 							} catch (Exception e){
 								e.ToString();
