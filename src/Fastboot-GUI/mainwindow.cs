@@ -132,8 +132,8 @@ namespace FastbootGUI
 		protected void OnBtnAddFlashClicked (object sender, EventArgs e)
 		{
 			if (String.Compare (fileFlashChooser.Filename, "") > 0) {
-				FileInfo infofil = new FileInfo (fileFlashChooser.Filename);
-				if (infofil.Length > MAX_FILESIZE) {
+				FileInfo fileInfo = new FileInfo (fileFlashChooser.Filename);
+				if (fileInfo.Length > MAX_FILESIZE) {
 					ErrorD.SetErrorText ("Too big file.");
 					ErrorD.ActivateFocus ();
 					ErrorD.Show ();
@@ -146,14 +146,14 @@ namespace FastbootGUI
 
 		protected void OnBtnDeleteItemClicked (object sender, EventArgs e)
 		{
-			TreeSelection deleteme = Tasks.Selection;
+			TreeSelection selection = Tasks.Selection;
 			TreeModel model;
 			TreeIter iter;
-			deleteme.GetSelected (out model, out iter);
+			selection.GetSelected (out model, out iter);
 			string delPath = Tasks.Model.GetStringFromIter (iter);
 			((Gtk.ListStore)Tasks.Model).Remove (ref iter);
 			Tasks.Model.GetIterFromString (out iter, delPath);
-			deleteme.SelectIter(iter);
+			selection.SelectIter(iter);
 		}
 
 		protected void OnFileFlashChooserSelectionChanged (object sender, EventArgs e)
